@@ -598,7 +598,7 @@ namespace ElnoNia
                     "'" + instance + "' adlı bir SQL Server instance'ı zaten var veya önceki yarım kurulumdan kalmış kayıtlar mevcut." + KonuMetni(konular, cikisMesaji),
                     new[] {
                         instanceTemizleme,
-                        "Bilgisayarı yeniden başlatıp bu programı tekrar çalıştırın; program bir sonraki boş adı (RALVANOR_2, RALVANOR_3...) kullanır."
+                        "Bilgisayarı yeniden başlatıp bu programı tekrar çalıştırın; program bir sonraki boş adı (ERP12_2, ERP12_3...) kullanır."
                     }, teknik.ToString());
             }
             else if (Regex.IsMatch(hepsi, @"password (does not|doesn't) meet|password validation failed|strong password|password complexity|does not meet (the )?windows password policy"))

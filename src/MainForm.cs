@@ -144,7 +144,7 @@ namespace ElnoNia
             computer = Environment.MachineName;
             // The tool's files live in a sibling of the per-year cache folder, so
             // OnbellegiTemizle, which works inside the cache folder, never deletes them.
-            ssmsKlasoru = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ERP12_SQL_Kurulum", "SSMS");
+            ssmsKlasoru = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RALVANOR_SQL_Kurulum", "SSMS");
 
             Text = "ERP12 SQL Server " + Surum.SqlYil + " Express Kurulumu";
             Icon = Tema.Ikon;
@@ -159,7 +159,7 @@ namespace ElnoNia
             // Önbelleği SQL yılına göre ayrı klasörlerde tutuyoruz. Daha eski SQL
             // (ör. 2022) kurulumuyla, daha yeni SQL (ör. 2025) kurulumunu yarım
             // kalmış dosyalar üzerinde karıştırmamak için eski klasörler kalıyor.
-            onbellekKlasoru = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ERP12_SQL_Kurulum", "SQL" + Surum.SqlYil);
+            onbellekKlasoru = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RALVANOR_SQL_Kurulum", "SQL" + Surum.SqlYil);
             durumDosyasi = Path.Combine(onbellekKlasoru, "durum.txt");
 
             // One log file per run, named by its start time to the second; all later Log and
