@@ -141,7 +141,7 @@ namespace ElnoNia.Tests
                     string kopya = null;
                     var hata = Arayuz.Yakala("HataForm", h =>
                     {
-                        ModernButton kopyala = h.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<ModernButton>()).First(b => b.Text == "Detayları Kopyala");
+                        ModernButton kopyala = Arayuz.Buton(h, "Detayları Kopyala");
                         kopyala.PerformClick();
                         kopya = kopyala.Text == "Kopyalandı ✓" ? Clipboard.GetText() : null;
                     });

@@ -91,6 +91,18 @@ namespace ElnoNia.Tests
                 .Where(a => a.FieldType == typeof(string)).Select(a => a.GetValue(f) as string).Where(s => s != null));
         }
 
+        /// <summary>The window's themed button with this text, wherever it sits.</summary>
+        public static ModernButton Buton(Control c, string metin)
+        {
+            foreach (Control alt in c.Controls)
+            {
+                if (alt is ModernButton b && b.Text == metin) return b;
+                ModernButton ic = Buton(alt, metin);
+                if (ic != null) return ic;
+            }
+            return null;
+        }
+
         public static T Alan<T>(object o, string ad)
         {
             return (T)o.GetType().GetField(ad, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);

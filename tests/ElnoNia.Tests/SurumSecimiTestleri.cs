@@ -33,7 +33,7 @@ namespace ElnoNia.Tests
                 Arayuz.Yakala("SurumSecForm", f =>
                 {
                     acilan = f.Text + " / " + Kartlar((SurumSecForm)f).Count;
-                    f.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<ModernButton>()).First(b => b.Text == "Vazgeç").PerformClick();
+                    Arayuz.Buton(f, "Vazgeç").PerformClick();
                 });
                 Arayuz.Cagir(typeof(Program), "Main");
                 return Task.CompletedTask;
@@ -91,7 +91,7 @@ namespace ElnoNia.Tests
                         // Space chooses like a click; Vazgeç ends with Cancel.
                         Arayuz.Cagir(k[1], "OnKeyDown", new KeyEventArgs(Keys.Space));
                         Assert.Same(Surum.Tumu[1], f.Secilen);
-                        f.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<ModernButton>()).First(b => b.Text == "Vazgeç").PerformClick();
+                        Arayuz.Buton(f, "Vazgeç").PerformClick();
                         Assert.Equal(DialogResult.Cancel, f.DialogResult);
                     }
                 });
