@@ -78,7 +78,4 @@ export EXPLORER_KAYDI=$gecici/explorer.txt
 mkdir -p "$gecici/tmp"
 export TMPDIR=$gecici/tmp
 
-set +e
 "$@"
-rc=$?
-exit $rc
