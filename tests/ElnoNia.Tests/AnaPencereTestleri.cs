@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -209,6 +210,41 @@ namespace ElnoNia.Tests
                 await Arayuz.Bekle(() => Ortam.DurumBasligi(f) == "Kurulum başarıyla tamamlandı");
                 Ortam.Kapat(f);
             });
+        }
+
+        [Fact]
+        public void Arka_plan_indirmesi_surerken_kapatma_sorar_evet_sureci_agaciyla_bitirir()
+        {
+            // A background process with a child of its own; the first line it prints is the child's id.
+            var psi = new ProcessStartInfo("bash", "-c \"sleep 300 & echo $!; wait\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            Process surec = Process.Start(psi);
+            int cocuk = int.Parse(surec.StandardOutput.ReadLine());
+            Func<int, bool> yasiyor = pid => File.Exists("/proc/" + pid + "/stat") && File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Trim()[0] != 'Z';
+            try
+            {
+                Arayuz.Calistir(async () =>
+                {
+                    // No run is going (calisiyor is false, as after a run that ended); Mono's MessageBox
+                    // buttons say Yes and No.
+                    MainForm f = await Ortam.AnaPencere("2019");
+                    Arayuz.AlanYaz(f, "arkaPlanSureci", surec);
+                    foreach (string cevap in new[] { "No", "Yes" })
+                    {
+                        var mesaj = Arayuz.Yakala("MessageBox", m => m.Controls.OfType<Button>().First(b => b.Text == cevap).PerformClick());
+                        f.Close();
+                        await Arayuz.Bekle(() => mesaj.Count == 1);
+                        Assert.Contains("SSMS paketleri arka planda inmeye devam ediyor", mesaj[0]);
+                        Assert.Equal(cevap == "No", !f.IsDisposed && !surec.HasExited && yasiyor(cocuk));
+                    }
+                    await Arayuz.Bekle(() => surec.HasExited && !yasiyor(cocuk), 10);
+                    Assert.True(f.IsDisposed);
+                });
+            }
+            finally
+            {
+                if (!surec.HasExited) surec.Kill();
+                if (yasiyor(cocuk)) Process.GetProcessById(cocuk).Kill();
+            }
         }
     }
 }
