@@ -574,9 +574,9 @@ namespace ElnoNia
                         "Ardından bu programı tekrar çalıştırın."
                     }, teknik.ToString());
             }
-            else if (r.ExitCode == 1618 || hepsi.Contains("another installation") || hepsi.Contains("_msiexecute") || hepsi.Contains("1618"))
+            else if (r.ExitCode == 1618 || hepsi.Contains("another installation") || hepsi.Contains("_msiexecute") || Regex.IsMatch(hepsi, @"\b1618\b"))
             {
-                // 1618 is tested both as the exit code and as text anywhere in the combined
+                // 1618 is tested both as the exit code and as a whole number in the combined
                 // output, along with 'another installation' and '_msiexecute'.
                 sonuc = new KurulumHatasi(
                     "SQL Server kurulumu",
@@ -616,11 +616,12 @@ namespace ElnoNia
                     }, teknik.ToString());
             }
             else if (hepsi.Contains("disk space") || hepsi.Contains("not enough space") ||
-                     hepsi.Contains("0x80070070") || hepsi.Contains("insufficient"))
+                     hepsi.Contains("0x80070070") || Regex.IsMatch(hepsi, "insufficient(?! (privilege|permission))"))
             {
-                // Any of four strings selects the disk-space report. Because this test comes after
-                // the restart, concurrency, instance and password tests, those reports win when
-                // their phrases also appear.
+                // Any of four strings selects the disk-space report; 'insufficient' counts unless
+                // privileges or permissions follow, as those are no disk shortage. Because this
+                // test comes after the restart, concurrency, instance and password tests, those
+                // reports win when their phrases also appear.
                 sonuc = new KurulumHatasi(
                     "SQL Server kurulumu",
                     "SQL Server kurulumu için diskte yeterli boş alan kalmadı." + KonuMetni(konular, cikisMesaji),

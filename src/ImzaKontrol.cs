@@ -7,8 +7,10 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 
 namespace ElnoNia
 {
@@ -75,10 +77,11 @@ namespace ElnoNia
                 // codes show in their unsigned form.
                 if (hr != 0) { neden = "dijital imza geçersiz, dosya eksik veya bozuk (0x" + hr.ToString("X8") + ")"; return false; }
 
-                // Reached only after the signature has verified; the subject test is a
-                // case-insensitive substring match on the organisation field.
+                // Reached only after the signature has verified; one of the subject's fields,
+                // split at commas outside quoted values, must be exactly the organisation field,
+                // case aside.
                 var sert = X509Certificate.CreateFromSignedFile(dosya);
-                if (sert.Subject.IndexOf("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase) < 0)
+                if (!Regex.Matches(sert.Subject, "(?:[^,\"]|\"[^\"]*\")+").Cast<Match>().Any(alan => alan.Value.Trim().Equals("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase)))
                 {
                     neden = "dosya Microsoft tarafından imzalanmamış (" + sert.Subject + ")";
                     return false;

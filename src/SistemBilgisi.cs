@@ -216,9 +216,11 @@ namespace ElnoNia
                 psi.StandardErrorEncoding = Encoding.GetEncoding(oem);
                 using (var p = Process.Start(psi))
                 {
-                    // Standard output is read to its end before standard error, and the two are
-                    // joined without a separator before trimming.
-                    string s = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                    // Standard error is read in the background while standard output is read to
+                    // its end, so a full error pipe cannot stall the command; the two are joined,
+                    // output first, without a separator before trimming.
+                    var hata = p.StandardError.ReadToEndAsync();
+                    string s = p.StandardOutput.ReadToEnd() + hata.Result;
                     // Waits at most 10 seconds after both streams have closed; the text is
                     // returned whether or not the process has exited.
                     p.WaitForExit(10000);

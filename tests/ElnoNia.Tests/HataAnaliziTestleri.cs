@@ -96,6 +96,13 @@ namespace ElnoNia.Tests
             Assert.Equal("Bilgisayarı yeniden başlatıp bu programı tekrar çalıştırın; program bir sonraki boş adı (ERP12_2, ERP12_3...) kullanır.", ad.Cozumler[1]);
             Assert.StartsWith("SA şifresi bu bilgisayarın", Sql(1, "The password does not meet policy; access is denied").Neden);
             Assert.StartsWith("SQL Server kurulumu için diskte yeterli boş alan", Sql(1, "There is not enough space; 1603").Neden);
+            Assert.StartsWith("Kurulum sırasında bir dosyaya", Sql(1, "Insufficient privileges to start the service.").Neden);
+            // Both output streams are read at once, so a command that fills its error pipe still ends.
+            string cikti = null;
+            var komut = new System.Threading.Thread(() => cikti = SistemBilgisi.KomutCiktisi("/bin/sh", "-c \"yes hata | head -c 200000 >&2; echo tamam\"")) { IsBackground = true };
+            komut.Start();
+            Assert.True(komut.Join(30000));
+            Assert.StartsWith("tamam", cikti);
             Assert.StartsWith("SQL Server bileşenlerinden biri Windows Installer", Sql(1603, "").Neden);
             Assert.Equal("SQL Server kurulumu hata verdi (5 (0x00000005)).\r\n\r\nMicrosoft kurulum programı ayrıntılı bir mesaj bırakmadı; teknik detaydaki çıktı satırlarına bakın.", Sql(5, null).Neden);
         }
@@ -168,14 +175,23 @@ namespace ElnoNia.Tests
             File.Copy(typeof(Uri).Assembly.Location, baska);
             Assert.False(ImzaKontrol.MicrosoftImzali(baska, out neden));
             Assert.Equal("dijital imza geçersiz, dosya eksik veya bozuk (0x800B0100)", neden);
-            foreach (string komut in new[] { "makecert -n \"CN=Baska, O=Baska Yazilim\" -sv k.pvk k.cer", "cert2spc k.cer k.spc", "signcode -spc k.spc -v k.pvk baska.exe" })
+            Action<string, string> imzala = (ad, dosya) =>
             {
-                var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c '" + komut.Replace("'", "") + "'") { WorkingDirectory = gecici, UseShellExecute = false, RedirectStandardOutput = true });
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-            }
+                foreach (string komut in new[] { "makecert -n \"" + ad + "\" -sv k.pvk k.cer", "cert2spc k.cer k.spc", "signcode -spc k.spc -v k.pvk " + dosya })
+                {
+                    var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c '" + komut.Replace("'", "") + "'") { WorkingDirectory = gecici, UseShellExecute = false, RedirectStandardOutput = true });
+                    p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                }
+            };
+            imzala("CN=Baska, O=Baska Yazilim", "baska.exe");
             Assert.False(ImzaKontrol.MicrosoftImzali(baska, out neden));
             Assert.Equal("dosya Microsoft tarafından imzalanmamış (O=Baska Yazilim, CN=Baska)", neden);
+            // An organisation that only begins with Microsoft's name is another signer.
+            File.Copy(typeof(Uri).Assembly.Location, Path.Combine(gecici, "benzer.exe"));
+            imzala("CN=Baska, O=Microsoft Corporation Baska", "benzer.exe");
+            Assert.False(ImzaKontrol.MicrosoftImzali(Path.Combine(gecici, "benzer.exe"), out neden));
+            Assert.Equal("dosya Microsoft tarafından imzalanmamış (O=Microsoft Corporation Baska, CN=Baska)", neden);
 
             Assert.True(ImzaKontrol.MicrosoftImzali(Path.Combine(Ortam.Sunucu, "vs_SSMS.exe"), out neden));
         }
