@@ -72,8 +72,7 @@ namespace ElnoNia
         /// </summary>
         readonly string onbellekKlasoru;
         /// <summary>
-        /// Read once at startup by KaldigiYerdenInstance; DurumYaz writes the same path, rebuilt
-        /// from onbellekKlasoru.
+        /// Read once at startup by KaldigiYerdenInstance; DurumYaz writes the same path.
         /// </summary>
         readonly string durumDosyasi;
         /// <summary>
@@ -219,7 +218,7 @@ namespace ElnoNia
             });
             panel.Controls.Add(new Label
             {
-                Text = "Demo Yazılım  ·  SQL Server + SQL Server Management Studio otomatik kurulum  ·  v3.5",
+                Text = "Demo Yazılım  ·  SQL Server + SQL Server Management Studio otomatik kurulum  ·  v" + Surum.UygulamaSurumu,
                 ForeColor = Tema.AcikGri, Font = Tema.Normal, AutoSize = true, Location = new Point(25, 47)
             });
             var yonetici = new Label
@@ -393,7 +392,7 @@ namespace ElnoNia
         /// </summary>
         void AcilisDurumunuGoster()
         {
-            Log("ERP12 SQL Server " + Surum.SqlYil + " Express kurulum aracı v3.5", LogTur.Baslik);
+            Log("ERP12 SQL Server " + Surum.SqlYil + " Express kurulum aracı v" + Surum.UygulamaSurumu, LogTur.Baslik);
             Log("Log dosyası: " + logFile);
 
             // Önceki bir çalıştırmada SQL Server başarıyla kurulmuşsa, bir daha kurulmaması için önce SSMS'e geçirilir.
@@ -1460,7 +1459,7 @@ namespace ElnoNia
             // Overwrites the whole file with the stage, the instance, the default-password flag
             // and a sortable timestamp; write errors are ignored, so at worst the resume
             // information is lost.
-            try { File.WriteAllText ( Path.Combine ( onbellekKlasoru, "durum.txt" ),
+            try { File.WriteAllText ( durumDosyasi,
                   "Asama=" + asama + Environment.NewLine +
                   "Instance=" + instance + Environment.NewLine +
                   "SaVarsayilan=" + ( saSifre == VarsayilanSaSifre ? "1" : "0" ) + Environment.NewLine +

@@ -441,7 +441,7 @@ namespace ElnoNia
             });
             panel.Controls.Add(new Label
             {
-                Text = "Örnek Bilişim  ·  SQL Server + SQL Server Management Studio otomatik kurulum  ·  v3.5",
+                Text = "Örnek Bilişim  ·  SQL Server + SQL Server Management Studio otomatik kurulum  ·  v" + Surum.UygulamaSurumu,
                 ForeColor = Tema.AcikGri,
                 AutoSize = true,
                 Location = new Point(25, 47)
@@ -710,7 +710,7 @@ namespace ElnoNia
         private string DetayMetni()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("RALVANOR SQL Server " + Surum.SqlYil + " Express kurulum hatası (araç v3.5)");
+            sb.AppendLine("RALVANOR SQL Server " + Surum.SqlYil + " Express kurulum hatası (araç v" + Surum.UygulamaSurumu + ")");
             sb.AppendLine("Bilgisayar: " + Environment.MachineName + "  ·  Tarih: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
             sb.AppendLine("Adım: " + hata.Adim);
             if (!string.IsNullOrEmpty(hata.EkNot))
