@@ -909,17 +909,17 @@ namespace ElnoNia
             {
                 // Setup'ın asıl hata metni: stdout'ta "The following error occurred during setup:" başlığından sonra gelir —
                 // "Error result", "Result facility" gibi ham kod satırlarında durulur.
-                var satirlar3 = cikti.Split('\n').Select(l => l.Trim()).ToArray();
+                var satirlar = cikti.Split('\n').Select(l => l.Trim()).ToArray();
                 // Every occurrence of the header is processed, so several error blocks in one
                 // output each add their lines.
-                for (int i = 0; i < satirlar3.Length; i++)
+                for (int i = 0; i < satirlar.Length; i++)
                 {
-                    if (satirlar3[i].IndexOf("The following error occurred", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    if (satirlar[i].IndexOf("The following error occurred", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     // At most the three lines after the header are read. A blank line or one of
                     // the raw code lines ends the block early.
-                    for (int j = i + 1; j < satirlar3.Length && j <= i + 3; j++)
+                    for (int j = i + 1; j < satirlar.Length && j <= i + 3; j++)
                     {
-                        string k = satirlar3[j];
+                        string k = satirlar[j];
                         if (k.Length == 0 || k.StartsWith("Error result", StringComparison.OrdinalIgnoreCase) ||
                             k.StartsWith("Result facility", StringComparison.OrdinalIgnoreCase) || k.StartsWith("Result error", StringComparison.OrdinalIgnoreCase) ||
                             k.StartsWith("Please review", StringComparison.OrdinalIgnoreCase)) break;

@@ -501,10 +501,10 @@ namespace ElnoNia
                     }
                     else
                     {
-                        bool indirildi = await IndirVeyaOnbellektenAsync(Surum.SqlUrl, bootstrapper, "SQL Server " + Surum.SqlYil + " Express indiriliyor", AdimSqlIndir);
+                        bool onbellektenKullanildi = await IndirVeyaOnbellektenAsync(Surum.SqlUrl, bootstrapper, "SQL Server " + Surum.SqlYil + " Express indiriliyor", AdimSqlIndir);
                         // IndirVeyaOnbellektenAsync returns true when the cached file was reused
                         // and false after a fresh download, which picks the step text.
-                        AdimBitir(AdimSqlIndir, indirildi ? "Önbellekten kullanıldı, indirilmedi" : "İndirildi");
+                        AdimBitir(AdimSqlIndir, onbellektenKullanildi ? "Önbellekten kullanıldı, indirilmedi" : "İndirildi");
                     }
 
                     AdimBaslat(AdimMedya);
@@ -565,8 +565,8 @@ namespace ElnoNia
                         AdimBaslat(AdimSsmsIndir);
                         ssmsExe = Path.Combine(ssmsKlasoru, "vs_SSMS.exe");
                         Directory.CreateDirectory(ssmsKlasoru);
-                        bool indirildi = await IndirVeyaOnbellektenAsync(SsmsUrl, ssmsExe, "SQL Server Management Studio indiriliyor", AdimSsmsIndir);
-                        AdimBitir(AdimSsmsIndir, indirildi ? "Önbellekten kullanıldı, indirilmedi" : "İndirildi");
+                        bool onbellektenKullanildi = await IndirVeyaOnbellektenAsync(SsmsUrl, ssmsExe, "SQL Server Management Studio indiriliyor", AdimSsmsIndir);
+                        AdimBitir(AdimSsmsIndir, onbellektenKullanildi ? "Önbellekten kullanıldı, indirilmedi" : "İndirildi");
                     }
 
                     AdimBaslat(AdimSsmsKur);
@@ -913,9 +913,9 @@ namespace ElnoNia
                     Log("SQL Express paketi açılıyor: " + sqlPaketi);
                     // Runs the package with quiet extract-to-folder arguments in the cache folder;
                     // a non-zero exit code becomes a PaketAcma error.
-                    var ex = await RunProcessAsync(sqlPaketi, "/Q /X:\"" + extractDir + "\"",
+                    var acma = await RunProcessAsync(sqlPaketi, "/Q /X:\"" + extractDir + "\"",
                         "SQL Express paketi açılıyor", onbellekKlasoru, "Kurulum dosyaları hazırlanıyor");
-                    if (ex.ExitCode != 0) throw HataAnalizi.PaketAcma(ex, sqlPaketi, extractDir);
+                    if (acma.ExitCode != 0) throw HataAnalizi.PaketAcma(acma, sqlPaketi, extractDir);
                     gecerliSetup = FindBestSetupExe(extractDir);
                     if (gecerliSetup != null) File.WriteAllText(tamamMarkeri, DateTime.Now.ToString("s"));
                 }
@@ -1297,10 +1297,9 @@ namespace ElnoNia
             // Child console output is decoded with the current culture's OEM code page, the code
             // page Windows console programs write in, so non-ASCII characters in installer
             // messages come through.
-            var cpCulture = CultureInfo.CurrentCulture;
-            var cikti = Encoding.GetEncoding(cpCulture.TextInfo.OEMCodePage);
-            psi.StandardOutputEncoding = cikti;
-            psi.StandardErrorEncoding = cikti;
+            var kodlama = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+            psi.StandardOutputEncoding = kodlama;
+            psi.StandardErrorEncoding = kodlama;
             if (!string.IsNullOrWhiteSpace(workingDirectory) && Directory.Exists(workingDirectory))
                 psi.WorkingDirectory = workingDirectory;
 

@@ -129,10 +129,10 @@ namespace ElnoNia
             // existence is enough, and their contents are not read.
             try
             {
-                using (var kRunOnceOrtak = Registry.LocalMachine.OpenSubKey(
+                using (var kCbs = Registry.LocalMachine.OpenSubKey(
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending"))
                 {
-                    if (kRunOnceOrtak != null) return "Windows bileşen güncellemesi";
+                    if (kCbs != null) return "Windows bileşen güncellemesi";
                 }
                 using (var kWu = Registry.LocalMachine.OpenSubKey(
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"))
