@@ -116,8 +116,7 @@ namespace ElnoNia
                 Guid action = GenericVerifyV2;
                 // A handle of -1 tells WinVerifyTrust that no window is available for user
                 // interaction.
-                int r = WinVerifyTrust(new IntPtr(-1), ref action, pData);
-                return r;
+                return WinVerifyTrust(new IntPtr(-1), ref action, pData);
             }
             finally
             {

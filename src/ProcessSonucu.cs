@@ -1,9 +1,6 @@
 /*
  * Pairs an ExitCode with a Cikti string for a process run.
  */
-using System.Drawing.Imaging;
-using System.Windows.Forms;
-
 namespace ElnoNia
 {
     internal class ProcessSonucu
