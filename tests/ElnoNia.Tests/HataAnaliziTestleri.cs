@@ -89,6 +89,13 @@ namespace ElnoNia.Tests
             Assert.Contains("('Wait on the Database Engine recovery handle failed')", motor.Neden);
             Assert.Contains("PhysicalBytesPerSectorForAtomicity", motor.Teknik);
             Assert.Contains("(ERRORLOG bulunamadı: ", motor.Teknik);
+            // fsutil's output comes through KomutCiktisi, which reads both streams at once, so a
+            // command that fills its error pipe still ends.
+            string cikti = null;
+            var komut = new System.Threading.Thread(() => cikti = SistemBilgisi.KomutCiktisi("/bin/sh", "-c \"yes hata | head -c 200000 >&2; echo tamam\"")) { IsBackground = true };
+            komut.Start();
+            Assert.True(komut.Join(30000));
+            Assert.StartsWith("tamam", cikti);
             Assert.StartsWith("SQL Server kurulumu, Microsoft Update üzerinden", Sql(1, "UpdateResult: failed; pending restart").Neden);
             Assert.StartsWith("Windows yeniden başlatma bekliyor", Sql(1, "A pending restart blocks setup (1618).").Neden);
             Assert.StartsWith("Aynı anda başka bir kurulum", Sql(1618, "Not enough disk space.").Neden);
@@ -97,12 +104,6 @@ namespace ElnoNia.Tests
             Assert.StartsWith("SA şifresi bu bilgisayarın", Sql(1, "The password does not meet policy; access is denied").Neden);
             Assert.StartsWith("SQL Server kurulumu için diskte yeterli boş alan", Sql(1, "There is not enough space; 1603").Neden);
             Assert.StartsWith("Kurulum sırasında bir dosyaya", Sql(1, "Insufficient privileges to start the service.").Neden);
-            // Both output streams are read at once, so a command that fills its error pipe still ends.
-            string cikti = null;
-            var komut = new System.Threading.Thread(() => cikti = SistemBilgisi.KomutCiktisi("/bin/sh", "-c \"yes hata | head -c 200000 >&2; echo tamam\"")) { IsBackground = true };
-            komut.Start();
-            Assert.True(komut.Join(30000));
-            Assert.StartsWith("tamam", cikti);
             Assert.StartsWith("SQL Server bileşenlerinden biri Windows Installer", Sql(1603, "").Neden);
             Assert.Equal("SQL Server kurulumu hata verdi (5 (0x00000005)).\r\n\r\nMicrosoft kurulum programı ayrıntılı bir mesaj bırakmadı; teknik detaydaki çıktı satırlarına bakın.", Sql(5, null).Neden);
         }
